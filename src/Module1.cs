@@ -81,6 +81,7 @@ namespace SyleVia
                 XmlNodeList files = doc.SelectNodes("//File");
                 int total = files.Count;
                 int current = 0;
+                int failed = 0;
 
                 Console.WriteLine($"Found {total} files to update (Compression: {compressionEnabled}).");
                 Console.WriteLine();
@@ -105,6 +106,7 @@ namespace SyleVia
                     string localDir = installPath.Replace("%AppPath%", appPath).Replace("/", "\\");
                     string localFile = Path.Combine(localDir, fileName);
                     string tempPath = localFile + ".zip";
+                    string newPath = localFile + ".new";
 
                     if (!IsInsideFolder(appPath, localFile))
                     {
@@ -129,18 +131,19 @@ namespace SyleVia
                                 if (compressionEnabled)
                                 {
                                     client.DownloadFile(remoteUrl, tempPath);
-                                    if (File.Exists(localFile)) File.Delete(localFile);
 
                                     using (FileStream inFile = new FileStream(tempPath, FileMode.Open, FileAccess.Read))
                                     {
                                         using (System.IO.Compression.GZipStream decompressStream = new System.IO.Compression.GZipStream(inFile, System.IO.Compression.CompressionMode.Decompress))
                                         {
-                                            using (FileStream outFile = new FileStream(localFile, FileMode.Create, FileAccess.Write))
+                                            using (FileStream outFile = new FileStream(newPath, FileMode.Create, FileAccess.Write))
                                             {
                                                 decompressStream.CopyTo(outFile);
                                             }
                                         }
                                     }
+                                    if (File.Exists(localFile)) File.Delete(localFile);
+                                    File.Move(newPath, localFile);
                                     File.Delete(tempPath);
                                 }
                                 else
@@ -153,6 +156,7 @@ namespace SyleVia
                         catch (Exception dlEx)
                         {
                             retryCount--;
+                            if (compressionEnabled) { File.Delete(tempPath); File.Delete(newPath); }
                             if (retryCount == 0) Console.WriteLine($"   Failed to download {fileName}: {dlEx.Message}");
                             else
                             {
@@ -161,9 +165,17 @@ namespace SyleVia
                             }
                         }
                     }
+                    if (retryCount == 0) failed++;
                 }
 
                 Console.WriteLine();
+                if (failed > 0)
+                {
+                    Console.WriteLine($"Update failed: {failed} of {total} files could not be downloaded.");
+                    Console.WriteLine("Press any key to exit...");
+                    Console.ReadKey();
+                    return;
+                }
                 Console.WriteLine("Update completed successfully!");
             }
             catch (Exception ex)

@@ -61,13 +61,12 @@ test_closes_running_program() {
 }
 
 test_manifest_rules() {
-    new_case false '<File Name="" ServerPath="" InstallPath="%AppPath%" /><File Name="other.txt" ServerPath="" InstallPath="%AppPath%\..\Other" /><File Name="missing.txt" ServerPath="" InstallPath="%AppPath%" /><File Name="readme.txt" ServerPath="/docs" InstallPath="%AppPath%" />'
+    new_case false '<File Name="" ServerPath="" InstallPath="%AppPath%" /><File Name="other.txt" ServerPath="" InstallPath="%AppPath%\..\Other" /><File Name="readme.txt" ServerPath="/docs" InstallPath="%AppPath%" />'
     echo "other" > "$srv/other.txt"
     echo "served text" > "$srv/docs/readme.txt"
     touch "$tmp/home/Desktop/ZENMEZO_Inventory.lnk"
     update
-    ! has "[1/4]" && has "Skipping other.txt: target is outside" && [ -z "$(find "$tmp/work" -name other.txt)" ] &&
-        [ "$(grep -c "Retry downloading missing.txt" <<< "$out")" -eq 2 ] && has "Failed to download missing.txt" &&
+    ! has "[1/3]" && has "Skipping other.txt: target is outside" && [ -z "$(find "$tmp/work" -name other.txt)" ] &&
         cmp "$srv/docs/readme.txt" "$app/readme.txt" && has "Warning: ZENMEZO_Inventory.exe not found" && ! has "Creating desktop shortcut"
 }
 
@@ -78,12 +77,16 @@ test_manifest_errors() {
     has "Error fetching update.xml" && ! has "Starting" && [ -z "$(ls -A "$app")" ] || return 1
     echo "not xml" > "$srv/update.xml"
     update
-    has "Error parsing update information" && ! has "Update completed" && ! has "Starting"
+    has "Error parsing update information" && ! has "Update completed" && ! has "Starting" || return 1
+    new_case false '<File Name="missing.txt" ServerPath="" InstallPath="%AppPath%" />'
+    update
+    [ "$(grep -c "Retry downloading missing.txt" <<< "$out")" -eq 2 ] && has "Failed to download missing.txt" &&
+        has "Update failed: 1 of 1 files could not be downloaded." && ! has "Update completed" && ! has "Starting"
 }
 
 passed=0 failed=0
 for t in test_update test_compressed_update test_closes_running_program test_manifest_rules test_manifest_errors; do
-    if $t; then echo "$out" >> /tmp/outs;
+    if $t; then
         passed=$((passed + 1))
     else
         failed=$((failed + 1))
