@@ -156,7 +156,11 @@ namespace SyleVia
                         catch (Exception dlEx)
                         {
                             retryCount--;
-                            if (compressionEnabled) { File.Delete(tempPath); File.Delete(newPath); }
+                            if (compressionEnabled)
+                            {
+                                File.Delete(tempPath);
+                                File.Delete(newPath);
+                            }
                             if (retryCount == 0) Console.WriteLine($"   Failed to download {fileName}: {dlEx.Message}");
                             else
                             {
