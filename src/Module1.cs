@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
 using System.Net;
 using System.Threading;
 using System.Xml;
@@ -134,7 +135,7 @@ namespace SyleVia
 
                                     using (FileStream inFile = new FileStream(tempPath, FileMode.Open, FileAccess.Read))
                                     {
-                                        using (System.IO.Compression.GZipStream decompressStream = new System.IO.Compression.GZipStream(inFile, System.IO.Compression.CompressionMode.Decompress))
+                                        using (GZipStream decompressStream = new GZipStream(inFile, CompressionMode.Decompress))
                                         {
                                             using (FileStream outFile = new FileStream(newPath, FileMode.Create, FileAccess.Write))
                                             {
